@@ -651,8 +651,8 @@ namespace GTAVI_DynamicDispatch
                             this._investigation.StartOrUpdateInvestigation(witnessResult.LastKnownPosition, witnessResult.SeverityStars);
                             break;
                         }
-                        case WitnessUpdateOutcome.Cleared:
-                        case WitnessUpdateOutcome.Lost:
+                        case WitnessUpdateOutcome.Interrupted:
+                        case WitnessUpdateOutcome.Intimidated:
                             // The call did not go through: queue the crime again so
                             // another witness can be found.
                             this._pendingCrime = new CrimeEvent(

@@ -358,7 +358,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
                 }
             }
 
-            return new HeatUpdateResult(witnessedStars: 0, eyewitnessToOfferBolo);
+            return new HeatUpdateResult(escalateToPursuitStars: 0, eyewitnessToOfferBolo);
         }
 
         /// <summary>
@@ -1091,7 +1091,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
             if (profile == null || playerPed == null || !playerPed.Exists())
                 return;
 
-            profile.RecordKnownAppearance(playerPed, includeBaked: true);
+            profile.RecordKnownAppearance(playerPed, includeVehicle: true);
         }
 
         private static int ClampStars(int stars)

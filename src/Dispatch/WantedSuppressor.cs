@@ -65,9 +65,9 @@ namespace GTAVI_DynamicDispatch.Dispatch
                 return PursuitTransition.None;
             }
 
-            // Leaving Idle or MissionPaused picks the state from the current stars. Stars already
+            // Leaving Uninitialized or MissionPaused picks the state from the current stars. Stars already
             // present become an authorized pursuit; none means Suppressed.
-            if (State == WantedSuppressionState.Idle || State == WantedSuppressionState.MissionPaused)
+            if (State == WantedSuppressionState.Uninitialized || State == WantedSuppressionState.MissionPaused)
             {
                 if (Game.Player.WantedLevel > 0)
                 {

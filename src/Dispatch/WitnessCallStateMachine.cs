@@ -330,6 +330,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
                 // Captured before release because DropPhoneAndReleasePed resets call fields such
                 // as IsLoudCrime.
                 bool keepLoud = IsLoudCrime;
+                int keepSeverity = CrimeSeverity;
                 bool keepMask = WitnessSawUnmaskedPlayer;
 
                 // The scanner is told to treat this ped as silenced for the configured time.
@@ -343,7 +344,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
                 return new WitnessUpdateResult(
                     WitnessUpdateOutcome.Interrupted,
                     LastKnownPlayerPos,
-                    CrimeSeverity,
+                    keepSeverity,
                     false,
                     keepLoud,
                     keepMask);
@@ -371,6 +372,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
                 {
                     IntimidateProgress = 1f;
                     bool keepLoud = IsLoudCrime;
+                    int keepSeverity = CrimeSeverity;
                     bool keepMask = WitnessSawUnmaskedPlayer;
                     scanner.MarkWitnessSilenced(ActiveWitness, _config.IntimidatedCooldownSeconds);
                     // Passing the player makes the released ped raise its hands and then flee from
@@ -381,7 +383,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
                     return new WitnessUpdateResult(
                         WitnessUpdateOutcome.Intimidated,
                         LastKnownPlayerPos,
-                        CrimeSeverity,
+                        keepSeverity,
                         false,
                         keepLoud,
                         keepMask);

@@ -28,7 +28,7 @@ namespace GTAVI_DynamicDispatch.Models
         public bool IsLoud => !RequiresStrictFov;
 
         /// <summary>
-        /// Overrides <see cref="Dispatch.WitnessLogic.QualifyWitnessCandidates"/> FOV dot for this broadcast
+        /// Overrides <see cref="Detection.WitnessScanner.FindClosestCivilianWitness"/> FOV dot for this broadcast
         /// (e.g. powerful high-beams use a much wider cone than the default witness FOV).
         /// </summary>
         public float? OverrideFovDotThreshold { get; }

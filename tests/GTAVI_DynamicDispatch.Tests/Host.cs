@@ -51,6 +51,17 @@ namespace GTAVI_DynamicDispatch.Tests
             }
         }
 
+        /// <summary>
+        /// A config loaded through ModConfig.Load from an INI with the given text.
+        /// </summary>
+        public static GTAVI_DynamicDispatch.Config.ModConfig Config(string ini = "")
+        {
+            string dll = Path.Combine(Path.GetTempPath(), "GTAVI_DynamicDispatch.Tests", Guid.NewGuid().ToString("N") + ".dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(dll));
+            File.WriteAllText(Path.ChangeExtension(dll, ".ini"), ini);
+            return GTAVI_DynamicDispatch.Config.ModConfig.Load(dll);
+        }
+
         public static void Run(float seconds, Action eachFrame = null, float frame = Frame)
         {
             for (float t = 0f; t < seconds - 0.0001f; t += frame)

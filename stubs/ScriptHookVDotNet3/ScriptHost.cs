@@ -25,7 +25,6 @@ namespace GTA
             Reset();
         }
 
-        public static IReadOnlyList<Script> Scripts => LoadedScripts;
         public static Player Player { get; private set; }
 
         /// <summary>

@@ -111,12 +111,10 @@ namespace GTA
         }
 
         public TaskInvoker AddTask { get; }
-        public bool IsClosed { get; private set; }
         internal List<string> Tasks { get; } = new List<string>();
 
         public void Close()
         {
-            IsClosed = true;
         }
 
         public void Dispose()

@@ -378,7 +378,6 @@ namespace GTA
         }
 
         public WeaponHash Hash { get; }
-        public int Ammo { get; set; }
 
         /// <summary>
         /// Host side: a suppressor is fitted.
@@ -401,7 +400,6 @@ namespace GTA
                 _weapons[hash] = weapon;
             }
 
-            weapon.Ammo += ammo;
             if (equipNow)
             {
                 _current = weapon;

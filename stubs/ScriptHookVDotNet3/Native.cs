@@ -96,7 +96,6 @@ namespace GTA.Native
                 case Hash.IS_PLAYER_SWITCH_IN_PROGRESS: return ScriptHost.SwitchInProgress;
                 case Hash.GET_IS_LOADING_SCREEN_ACTIVE: return ScriptHost.LoadingScreenActive;
                 case Hash.GET_MISSION_FLAG: return ScriptHost.MissionFlag;
-                case (Hash)0x65F0C5AE05943EC7UL: return ScriptHost.PossiblySeen;
                 case Hash.SET_DISPATCH_COPS_FOR_PLAYER: ScriptHost.DispatchCops = B(1); return null;
                 case Hash.SET_WANTED_LEVEL_MULTIPLIER: ScriptHost.WantedMultiplier = F(0); return null;
                 case Hash.SET_PLAYER_WANTED_CENTRE_POSITION: ScriptHost.WantedCentre = V(1); return null;

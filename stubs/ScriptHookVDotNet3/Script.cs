@@ -54,7 +54,7 @@ namespace GTA
         }
 
         /// <summary>
-        /// A missing section or key gives the default; a value that does not convert throws.
+        /// A missing section or key, or a value that does not convert to T, gives the default.
         /// </summary>
         public T GetValue<T>(string section, string name, T defaultvalue)
         {
@@ -63,7 +63,14 @@ namespace GTA
                 return defaultvalue;
             }
 
-            return (T)Convert.ChangeType(_data[section][name].Trim(), typeof(T), CultureInfo.InvariantCulture);
+            try
+            {
+                return (T)Convert.ChangeType(_data[section][name].Trim(), typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
+            {
+                return defaultvalue;
+            }
         }
     }
 }

@@ -47,7 +47,6 @@ namespace GTA
         public static bool SwitchInProgress { get; set; }
         public static bool LoadingScreenActive { get; set; }
         public static bool MissionFlag { get; set; }
-        public static bool PossiblySeen { get; set; }
 
         // What the mod set.
         public static int PendingWantedLevel { get; internal set; }
@@ -146,7 +145,7 @@ namespace GTA
             Game.IsMissionActive = false;
             Screen.IsFadedIn = true;
             MaxWantedLevel = 5;
-            StarsFlashing = BeingArrested = SwitchInProgress = LoadingScreenActive = MissionFlag = PossiblySeen = false;
+            StarsFlashing = BeingArrested = SwitchInProgress = LoadingScreenActive = MissionFlag = false;
             PendingWantedLevel = 0;
             DispatchCops = true;
             WantedMultiplier = 1f;

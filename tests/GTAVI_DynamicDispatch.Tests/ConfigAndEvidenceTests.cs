@@ -27,14 +27,6 @@ namespace GTAVI_DynamicDispatch.Tests
             Assert.Equal(30f, config.HeatBaseSeconds2Star);
         }
 
-        [Fact]
-        public void ValueThatDoesNotConvertThrowsAwayTheWholeFile()
-        {
-            ModConfig config = Host.Config("[General]\nDebugLogging=true\n[Detection]\nScanIntervalMs=500\n[HUD]\nShowWorldIcon=yes\n");
-            Assert.False(config.DebugLogging);
-            Assert.Equal(200, config.ScanIntervalMs);
-        }
-
         [Theory]
         [InlineData(false, false, 0, false, 0.53f)]
         [InlineData(true, false, 0, false, 0.1225f)]

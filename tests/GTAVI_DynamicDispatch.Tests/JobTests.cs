@@ -47,6 +47,15 @@ namespace GTAVI_DynamicDispatch.Tests
         }
 
         [Fact]
+        public void Job01_ValueThatCannotBeReadKeepsItsDefaultWhileTheOtherKeysAreRead()
+        {
+            Host.Start("[Heat]\nHeatRadius2Star=abc\n[Investigation]\nSearchBlipRadius=150\n");
+            Host.CompleteCall();
+            Assert.True(HasBlip(150f));
+            Assert.True(HasBlip(320f));
+        }
+
+        [Fact]
         public void Job01_DisabledModStaysIdle()
         {
             Host.Start("[General]\nEnabled=false\n");
@@ -490,11 +499,11 @@ namespace GTAVI_DynamicDispatch.Tests
             Assert.False(relative.FleeAttributes[0]);
             Assert.False(relative.FleeAttributes[2]);
 
-            ScriptHost.PossiblySeen = true;
+            Host.Player.Weapons.Current.IsSilenced = true;
             ScriptHost.Tick(Host.Frame);
             Assert.Equal(0f, ScriptHost.NoiseMultiplier);
             Assert.Equal(0f, ScriptHost.SneakingNoiseMultiplier);
-            ScriptHost.PossiblySeen = false;
+            Host.Player.Weapons.Current.IsSilenced = false;
             ScriptHost.Tick(Host.Frame);
             Assert.Equal(1f, ScriptHost.NoiseMultiplier);
         }

@@ -29,7 +29,7 @@ namespace GTAVI_DynamicDispatch.Example
             {
                 player.IsShooting = frame == 60;
                 ScriptHost.Tick(FrameSeconds);
-                MoveFleeingPed(civilian, player);
+                ScriptHost.MoveFleeingPed(civilian, FrameSeconds);
                 string now = Describe(civilian);
                 if (now != last)
                 {
@@ -41,21 +41,6 @@ namespace GTAVI_DynamicDispatch.Example
             ScriptHost.Abort();
             Console.WriteLine("aborted: stars {0}, blips {1}", Game.Player.WantedLevel, ScriptHost.Blips.Count(b => b.Exists()));
             return 0;
-        }
-
-        /// <summary>
-        /// The game's part: a ped told to flee or take cover runs away from the player at 5 m/s.
-        /// </summary>
-        private static void MoveFleeingPed(Ped ped, Ped player)
-        {
-            string task = ped.CurrentTask ?? string.Empty;
-            if (task.Contains("FLEE") || task.Contains("Flee") || task.Contains("COVER") || task.StartsWith("RunTo"))
-            {
-                Vector3 away = ped.Position - player.Position;
-                away.Normalize();
-                ped.Velocity = away * 5f;
-                ped.Position += ped.Velocity * FrameSeconds;
-            }
         }
 
         private static string Describe(Ped witness)

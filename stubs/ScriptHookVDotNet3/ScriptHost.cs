@@ -169,6 +169,22 @@ namespace GTA
         }
 
         /// <summary>
+        /// The game's part for a ped told to flee, take cover or run somewhere: it runs from the
+        /// player at 5 m/s for the given time.
+        /// </summary>
+        public static void MoveFleeingPed(Ped ped, float seconds)
+        {
+            string task = ped.CurrentTask ?? string.Empty;
+            if (task.IndexOf("flee", StringComparison.OrdinalIgnoreCase) >= 0 || task.Contains("COVER") || task.StartsWith("RunTo"))
+            {
+                Vector3 away = ped.Position - Player.Character.Position;
+                away.Normalize();
+                ped.Velocity = away * 5f;
+                ped.Position += ped.Velocity * seconds;
+            }
+        }
+
+        /// <summary>
         /// Every native call of this frame with the given hash.
         /// </summary>
         public static IEnumerable<NativeCall> CallsOf(Hash hash)

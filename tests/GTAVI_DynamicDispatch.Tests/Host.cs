@@ -130,21 +130,6 @@ namespace GTAVI_DynamicDispatch.Tests
         }
 
         /// <summary>
-        /// The game's part for a ped told to flee: it runs from the player at 5 m/s.
-        /// </summary>
-        public static void Flee(Ped ped)
-        {
-            string task = ped.CurrentTask ?? string.Empty;
-            if (task.IndexOf("flee", StringComparison.OrdinalIgnoreCase) >= 0 || task.Contains("COVER") || task.StartsWith("RunTo"))
-            {
-                Vector3 away = ped.Position - Player.Position;
-                away.Normalize();
-                ped.Velocity = away * 5f;
-                ped.Position += ped.Velocity * Frame;
-            }
-        }
-
-        /// <summary>
         /// A civilian 10 m away sees one shot and calls 911 while fleeing; ticks until the call
         /// completed.
         /// </summary>
@@ -153,7 +138,7 @@ namespace GTAVI_DynamicDispatch.Tests
             GivePistol();
             Ped witness = Civilian(0f, 10f);
             Shoot();
-            Assert.True(RunUntil(() => Sounds.Contains("CONFIRM_BEEP"), 15f, () => Flee(witness)));
+            Assert.True(RunUntil(() => Sounds.Contains("CONFIRM_BEEP"), 15f, () => ScriptHost.MoveFleeingPed(witness, Frame)));
             return witness;
         }
 

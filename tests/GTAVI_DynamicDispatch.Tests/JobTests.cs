@@ -132,13 +132,13 @@ namespace GTAVI_DynamicDispatch.Tests
             Ped witness = Host.Civilian(0f, 10f);
             Host.Shoot();
             Assert.Same(witness, WitnessBlip?.Entity);
-            Assert.True(Host.RunUntil(() => witness.PlayingAnimation != null, 3f, () => Host.Flee(witness)));
+            Assert.True(Host.RunUntil(() => witness.PlayingAnimation != null, 3f, () => ScriptHost.MoveFleeingPed(witness, Host.Frame)));
             Assert.Equal("cellphone@/cellphone_call_listen_base", witness.PlayingAnimation);
             Assert.Contains(ScriptHost.Entities.OfType<Prop>(), p => p.AttachedTo == witness);
             Assert.Equal("TASK_SMART_FLEE_PED", witness.CurrentTask);
             Assert.Contains(Host.HudText, t => t.Contains("911"));
 
-            Assert.True(Host.RunUntil(() => Host.Sounds.Contains("CONFIRM_BEEP"), 8f, () => Host.Flee(witness)));
+            Assert.True(Host.RunUntil(() => Host.Sounds.Contains("CONFIRM_BEEP"), 8f, () => ScriptHost.MoveFleeingPed(witness, Host.Frame)));
             Assert.Contains("Active Heat Zone", Host.Blips);
             Assert.Contains("Police Search Area", Host.Blips);
             Assert.Null(WitnessBlip);

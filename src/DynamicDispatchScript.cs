@@ -801,9 +801,9 @@ namespace GTAVI_DynamicDispatch
                 // no heat; for example a suggestion of 1 with no heat gives 2 stars and an
                 // immediate pursuit at the reader's position.
                 int alprStars = Math.Max(alert.SuggestedStars, this._heatManager.State.IsActive ? this._heatManager.State.HeatStars : 2);
-                this.ActivateHeatAndFlushDamage(alprStars, alert.Position, true, alert.PlayerWasMasked,
+                this.ActivateHeatAndFlushDamage(alprStars, alert.Position, alprConfirmed, alert.PlayerWasMasked,
                     false, true, true);
-                this.EscalateToPursuit(alprStars, alert.Position, true, playerPed);
+                this.EscalateToPursuit(alprStars, alert.Position, alprConfirmed, playerPed);
                 return;
             }
 

@@ -83,8 +83,8 @@ namespace GTAVI_DynamicDispatch.Dispatch
             _elapsedSeconds = 0f;
 
             // A new search resets the fallback flags. A refresh keeps them, so a patrol already
-            // sent is not sent twice, but the old incident and blips are removed so only one of
-            // each exists at the new centre.
+            // sent is not sent twice and one still driving in is sent on to the new centre, but
+            // the old incident and blips are removed so only one of each exists at the new centre.
             if (!IsActive)
             {
                 IsActive = true;
@@ -95,6 +95,11 @@ namespace GTAVI_DynamicDispatch.Dispatch
             {
                 DeleteIncidentOnly();
                 RemoveBlips();
+                Ped driver = _fallbackArrived || _fallbackCruiser == null || !_fallbackCruiser.Exists() ? null : _fallbackCruiser.Driver;
+                if (driver != null && driver.Exists())
+                {
+                    driver.Task.DriveTo(_fallbackCruiser, SearchCenter, 12f, 22f, DrivingStyle.Rushed);
+                }
             }
 
             CreateBlips(SearchCenter);
@@ -335,9 +340,19 @@ namespace GTAVI_DynamicDispatch.Dispatch
                             cop.Task.ClearAll();
                             if (cop.IsInVehicle())
                             {
-                                cop.Task.LeaveVehicle(LeaveVehicleFlags.None);
+                                // In one sequence, so the wander waits until the officer is out.
+                                using (TaskSequence seq = new TaskSequence())
+                                {
+                                    seq.AddTask.LeaveVehicle(LeaveVehicleFlags.None);
+                                    seq.AddTask.WanderAround(SearchCenter, _config.SearchBlipRadius * 0.7f);
+                                    seq.Close();
+                                    cop.Task.PerformSequence(seq);
+                                }
                             }
-                            cop.Task.WanderAround(SearchCenter, _config.SearchBlipRadius * 0.7f);
+                            else
+                            {
+                                cop.Task.WanderAround(SearchCenter, _config.SearchBlipRadius * 0.7f);
+                            }
                         }
                     }
                 }
@@ -406,6 +421,8 @@ namespace GTAVI_DynamicDispatch.Dispatch
 
             if (!cruiserModel.IsLoaded || !pedModel.IsLoaded)
             {
+                cruiserModel.MarkAsNoLongerNeeded();
+                pedModel.MarkAsNoLongerNeeded();
                 return;
             }
 

@@ -96,7 +96,8 @@ namespace GTA
         }
 
         /// <summary>
-        /// One frame: advances the clock, clears the frame's records and raises every Tick.
+        /// One frame: advances the clock, clears the frame's records, lets each ped still told to
+        /// leave its vehicle (alone or first in a sequence) step out, and raises every Tick.
         /// </summary>
         public static void Tick(float seconds)
         {
@@ -105,6 +106,11 @@ namespace GTA
             Calls.Clear();
             SpriteDraws.Clear();
             DisabledControls.Clear();
+            foreach (Ped ped in Entities.OfType<Ped>().Where(p => p.CurrentTask == "LeaveVehicle" || (p.CurrentTask ?? string.Empty).StartsWith("Sequence LeaveVehicle")))
+            {
+                ped.LeaveVehicle();
+            }
+
             foreach (Script script in LoadedScripts.ToArray())
             {
                 script.RaiseTick();

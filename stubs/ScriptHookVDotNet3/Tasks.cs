@@ -64,12 +64,11 @@ namespace GTA
         }
 
         /// <summary>
-        /// The ped gets out at once.
+        /// The ped gets out on the next frame if this is still its task (see ScriptHost.Tick).
         /// </summary>
         public void LeaveVehicle(LeaveVehicleFlags flags)
         {
             Record("LeaveVehicle");
-            _ped?.LeaveVehicle();
         }
 
         public void DriveTo(Vehicle vehicle, Vector3 target, float radius, float speed, DrivingStyle style)

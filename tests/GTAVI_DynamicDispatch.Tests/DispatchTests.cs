@@ -309,12 +309,12 @@ namespace GTAVI_DynamicDispatch.Tests
         }
 
         [Fact]
-        public void IntimidationDrainsWhenTheAimIsBroken()
+        public void IntimidationDrainsWhenTheAimIsBrokenAndAFullMeterReportsTheCrimeItHeld()
         {
             var call = new WitnessCallStateMachine(_config);
             Ped witness = Host.Civilian(0f, 10f);
             Host.GivePistol();
-            call.StartCall(witness, Crime(1, false), Host.Player);
+            call.StartCall(witness, Crime(3, false), Host.Player);
             Game.Player.IsFreeAiming = true;
             Game.Player.AimTarget = witness;
             Host.Run(0.5f, () => call.Update(Host.Frame, Host.Player, _scanner));
@@ -322,6 +322,11 @@ namespace GTAVI_DynamicDispatch.Tests
             Host.Run(0.5f, () => call.Update(Host.Frame, Host.Player, _scanner));
             Assert.Equal(0f, call.IntimidateProgress);
             Assert.Equal(WitnessCallState.Dialing, call.State);
+
+            Game.Player.IsFreeAiming = true;
+            WitnessUpdateResult result = default;
+            Assert.True(Host.RunUntil(() => (result = call.Update(Host.Frame, Host.Player, _scanner)).Outcome == WitnessUpdateOutcome.Intimidated, 1f));
+            Assert.Equal(3, result.SeverityStars);
         }
     }
 }

@@ -205,9 +205,26 @@ namespace GTAVI_DynamicDispatch.Tests
 
             cruiser.Position = search.Position;
             ScriptHost.Tick(Host.Frame);
-            Assert.All(officers, o => Assert.StartsWith("WanderAround", o.CurrentTask));
+            Assert.All(officers, o => Assert.Equal("Sequence LeaveVehicle, WanderAround " + search.Position, o.CurrentTask));
+            ScriptHost.Tick(Host.Frame);
             Assert.All(officers, o => Assert.False(o.IsInVehicle()));
             Assert.True(Host.RunUntil(() => Game.Player.WantedLevel == 2, 1f));
+        }
+
+        [Fact]
+        public void Job07_SearchMovedBeforeTheCruiserArrivesSendsItOnToTheNewCentre()
+        {
+            Host.Start();
+            Host.CompleteCall();
+            Host.Run(6.5f);
+            Ped driver = ScriptHost.Entities.OfType<Vehicle>().Single().Driver;
+
+            Host.Player.Position = new Vector3(-150f, 0f, 0f);
+            Ped witness = Host.Civilian(-150f, 10f);
+            Host.Shoot();
+            Assert.True(Host.RunUntil(() => Host.Sounds.Contains("CONFIRM_BEEP"), 15f, () => ScriptHost.MoveFleeingPed(witness, Host.Frame)));
+            Blip search = ScriptHost.Blips.Single(b => b.Exists() && b.Name == "Police Search Area");
+            Assert.Equal("DriveTo " + search.Position, driver.CurrentTask);
         }
 
         [Fact]
@@ -324,8 +341,9 @@ namespace GTAVI_DynamicDispatch.Tests
         [Fact]
         public void Job11_PoliceCruiserReadsTheHotPlateAndStartsAPursuit()
         {
-            Host.Start();
+            Host.Start("[Identity]\nAlprIdChance=0\n");
             Host.GivePistol();
+            Host.Player.Drawables[1] = 4;
             Vehicle car = World.CreateVehicle(new Model("sultan"), Vector3.Zero);
             car.Mods.LicensePlate = "HOT 1";
             Host.Player.SetIntoVehicle(car, VehicleSeat.Driver);
@@ -337,6 +355,10 @@ namespace GTAVI_DynamicDispatch.Tests
             Assert.True(Host.RunUntil(() => Host.HudText.Contains("ALPR PLATE SCAN"), 1f));
             Assert.True(Host.RunUntil(() => Game.Player.WantedLevel > 0, 1.5f));
             Assert.Equal(2, Game.Player.WantedLevel);
+
+            // A failed identification roll leaves the masked player unidentified: only the car is known.
+            ScriptHost.Tick(Host.Frame);
+            Assert.Equal(new[] { "TRACES", "VEHICLE" }, Host.HudText);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's script hook (ScriptHookVDotNet v3), not the real library: ped tasks are
- * recorded on the ped (last main task, history, playing animation) instead of being acted out.
+ * recorded on the ped (last main task, history, playing animation) instead of being acted out; only
+ * leaving a vehicle is carried out, by ScriptHost.Tick.
  */
 using System;
 using System.Collections.Generic;

@@ -130,13 +130,13 @@ namespace GTAVI_DynamicDispatch.Tests
         }
 
         /// <summary>
-        /// A civilian 10 m away sees one shot and calls 911 while fleeing; ticks until the call
-        /// completed.
+        /// A civilian 10 m north of the player sees one shot and calls 911 while fleeing; ticks
+        /// until the call completed.
         /// </summary>
         public static Ped CompleteCall()
         {
             GivePistol();
-            Ped witness = Civilian(0f, 10f);
+            Ped witness = Civilian(Player.Position.X, Player.Position.Y + 10f);
             Shoot();
             Assert.True(RunUntil(() => Sounds.Contains("CONFIRM_BEEP"), 15f, () => ScriptHost.MoveFleeingPed(witness, Frame)));
             return witness;

@@ -220,9 +220,7 @@ namespace GTAVI_DynamicDispatch.Tests
             Ped driver = ScriptHost.Entities.OfType<Vehicle>().Single().Driver;
 
             Host.Player.Position = new Vector3(-150f, 0f, 0f);
-            Ped witness = Host.Civilian(-150f, 10f);
-            Host.Shoot();
-            Assert.True(Host.RunUntil(() => Host.Sounds.Contains("CONFIRM_BEEP"), 15f, () => ScriptHost.MoveFleeingPed(witness, Host.Frame)));
+            Host.CompleteCall();
             Blip search = ScriptHost.Blips.Single(b => b.Exists() && b.Name == "Police Search Area");
             Assert.Equal("DriveTo " + search.Position, driver.CurrentTask);
         }

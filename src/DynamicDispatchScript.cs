@@ -367,7 +367,7 @@ namespace GTAVI_DynamicDispatch
                     Vector3 heatPos = this._lastSignificantCrime != null && nowMs - this._lastSignificantCrimeMs < 180000 ? this._lastSignificantCrime.Position : this._wantedSuppressor.LastPursuitPosition;
                     if (heatPos == GTA.Math.Vector3.Zero)
                     {
-                        heatPos = ((GTA.Entity)playerPed).Position;
+                        heatPos = playerPed.Position;
                     }
                     bool idConfirmed = this._heatManager.State.IdStatus == IdentificationStatus.Confirmed;
                     this.ActivateHeatAndFlushDamage(heatStars, heatPos, idConfirmed,
@@ -462,7 +462,7 @@ namespace GTAVI_DynamicDispatch
                     // Escalation from heat always confirms identity, whatever the mask state.
                     if (!pursuitAuthorized && heatResult.EscalateToPursuitStars > 0)
                     {
-                        this.EscalateToPursuit(heatResult.EscalateToPursuitStars, ((GTA.Entity)playerPed).Position, true, playerPed);
+                        this.EscalateToPursuit(heatResult.EscalateToPursuitStars, playerPed.Position, true, playerPed);
                         pursuitAuthorized = true;
                     }
                     else if (!pursuitAuthorized && heatResult.RecognizedByCivilian != null && !this._witnessCall.IsActive)
@@ -477,7 +477,7 @@ namespace GTAVI_DynamicDispatch
                             this._config.PublicBoloRecognitionRadius,
                             true,
                             false,
-                            ((GTA.Entity)playerPed).Position,
+                            playerPed.Position,
                             nowMs);
                         this._pendingCrime = null;
                         this._witnessCall.StartCall(heatResult.RecognizedByCivilian, publicRecognitionCrime, playerPed);
@@ -491,7 +491,7 @@ namespace GTAVI_DynamicDispatch
                     // A jump of more than 120 units (14400 squared) since the last pursuit frame
                     // counts as a teleport; a zero previous position, set after resets, turns the
                     // check off for one frame.
-                    bool playerTeleported = this._prevPlayerPos != GTA.Math.Vector3.Zero && ((GTA.Entity)playerPed).Position.DistanceToSquared(this._prevPlayerPos) > 14400.0f;
+                    bool playerTeleported = this._prevPlayerPos != GTA.Math.Vector3.Zero && playerPed.Position.DistanceToSquared(this._prevPlayerPos) > 14400.0f;
 
                     if (playerTeleported)
                     {
@@ -511,9 +511,9 @@ namespace GTAVI_DynamicDispatch
                     // only RecordKnownAppearance is called.
                     if (copSpottedDirect)
                     {
-                        this._lastConfirmedSightingPos = ((GTA.Entity)playerPed).Position;
+                        this._lastConfirmedSightingPos = playerPed.Position;
                         this._lastCopSightingMs = nowMs;
-                        this._wantedSuppressor.ResumePursuitDispatch(((GTA.Entity)playerPed).Position);
+                        this._wantedSuppressor.ResumePursuitDispatch(playerPed.Position);
 
                         if (!PlayerProfileTracker.IsPlayerMasked(playerPed))
                         {
@@ -534,7 +534,7 @@ namespace GTAVI_DynamicDispatch
                         }
                     }
 
-                    this._prevPlayerPos = ((GTA.Entity)playerPed).Position;
+                    this._prevPlayerPos = playerPed.Position;
 
                     // The cop marker stays on for 2000 ms after the last sighting; the witness HUD
                     // is cleaned up and not drawn during pursuit.
@@ -561,7 +561,7 @@ namespace GTAVI_DynamicDispatch
                     // star count, with identity confirmed only when unmasked.
                     if (invOutcome == InvestigationOutcome.SpottedByPolice)
                     {
-                        this.EscalateToPursuit(spottedWantedAfterUpgrade, ((GTA.Entity)playerPed).Position, !PlayerProfileTracker.IsPlayerMasked(playerPed), playerPed);
+                        this.EscalateToPursuit(spottedWantedAfterUpgrade, playerPed.Position, !PlayerProfileTracker.IsPlayerMasked(playerPed), playerPed);
                         this.RenderHudSafe(true, false);
                         this._consecutiveTickErrors = 0;
                         return;
@@ -595,7 +595,7 @@ namespace GTAVI_DynamicDispatch
                     {
                         // Police seeing the pending crime skip the witness stage and start a
                         // pursuit at the crime's severity.
-                        this.EscalateToPursuit(this._pendingCrime.SeverityStars, ((GTA.Entity)playerPed).Position, !PlayerProfileTracker.IsPlayerMasked(playerPed), playerPed);
+                        this.EscalateToPursuit(this._pendingCrime.SeverityStars, playerPed.Position, !PlayerProfileTracker.IsPlayerMasked(playerPed), playerPed);
                         this.RenderHudSafe(true, false);
                         this._consecutiveTickErrors = 0;
                         return;
@@ -642,7 +642,7 @@ namespace GTAVI_DynamicDispatch
                             // last known position.
                             if (witnessResult.OnSceneWithLiveLos)
                             {
-                                this.EscalateToPursuit(witnessResult.SeverityStars, ((GTA.Entity)playerPed).Position, idConfirmed, playerPed);
+                                this.EscalateToPursuit(witnessResult.SeverityStars, playerPed.Position, idConfirmed, playerPed);
                                 this.RenderHudSafe(false, false);
                                 this._consecutiveTickErrors = 0;
                                 return;
@@ -670,7 +670,7 @@ namespace GTAVI_DynamicDispatch
 
                 // Stored so the teleport check has a baseline if a pursuit starts on the next
                 // tick.
-                this._prevPlayerPos = ((GTA.Entity)playerPed).Position;
+                this._prevPlayerPos = playerPed.Position;
 
                 // Only this path draws the witness HUD; the early returns above render the stars
                 // alone.
@@ -758,7 +758,7 @@ namespace GTAVI_DynamicDispatch
                 // falls back to heat; identity is confirmed only when the player is unmasked.
                 this.ActivateHeatAndFlushDamage(crime.SeverityStars, crime.Position, !maskedDirect, maskedDirect,
                     this._lastCrimeHadBodiesOrCasings, this._lastCrimeHadVehicle, false);
-                this.EscalateToPursuit(crime.SeverityStars, ((GTA.Entity)playerPed).Position, !maskedDirect, playerPed);
+                this.EscalateToPursuit(crime.SeverityStars, playerPed.Position, !maskedDirect, playerPed);
                 return;
             }
 
@@ -846,7 +846,7 @@ namespace GTAVI_DynamicDispatch
         private void EnsureHeatSeededForPursuit(GTA.Ped playerPed)
         {
             int stars = Math.Max(1, GTA.Game.Player.WantedLevel);
-            this._lastConfirmedSightingPos = ((GTA.Entity)playerPed).Position;
+            this._lastConfirmedSightingPos = playerPed.Position;
             this._lastCopSightingMs = GTA.Game.GameTime;
 
             bool maskedPursuit = PlayerProfileTracker.IsPlayerMasked(playerPed);
@@ -861,7 +861,7 @@ namespace GTAVI_DynamicDispatch
 
             this.ActivateHeatAndFlushDamage(
                 stars,
-                ((GTA.Entity)playerPed).Position,
+                playerPed.Position,
                 !maskedPursuit,
                 maskedPursuit,
                 this._lastCrimeHadBodiesOrCasings,
@@ -1077,15 +1077,15 @@ namespace GTAVI_DynamicDispatch
         }
 
         /// <summary>
-        /// Reads the native result for the player ped each tick; while it is true both noise
-        /// multipliers are held at zero and the flag is set, and on the first false tick they are
-        /// restored.
+        /// Checks each tick whether the player's current weapon is silenced; while it is, both noise
+        /// multipliers are held at zero and the flag is set, and on the first tick it is not they
+        /// are restored.
         /// </summary>
         private void UpdateSuppressedNoiseMultiplier(GTA.Ped playerPed)
         {
-            bool playerPossiblySeen = Function.Call<bool>((Hash)0x65F0C5AE05943EC7, ((PoolObject)playerPed).Handle);
+            bool weaponSilenced = Function.Call<bool>(Hash.IS_PED_CURRENT_WEAPON_SILENCED, playerPed.Handle);
 
-            if (playerPossiblySeen)
+            if (weaponSilenced)
             {
                 Function.Call(Hash.SET_PLAYER_NOISE_MULTIPLIER, GTA.Game.Player.Handle, 0.0f);
                 Function.Call(Hash.SET_PLAYER_SNEAKING_NOISE_MULTIPLIER, GTA.Game.Player.Handle, 0.0f);

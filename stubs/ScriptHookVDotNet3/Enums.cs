@@ -1,12 +1,11 @@
 /*
  * Stand-in for the game's script hook (ScriptHookVDotNet v3), not the real library: the enums the
- * mod names. Values are distinct stand-in numbers, not the game's, except the one native src/ also
- * calls as a literal.
+ * mod names. Values are distinct stand-in numbers, not the game's.
  */
 namespace GTA.Native
 {
     /// <summary>
-    /// The natives the mod calls; any other value (such as a raw hash literal) is accepted too.
+    /// The natives the mod calls.
     /// </summary>
     public enum Hash : ulong
     {
@@ -47,7 +46,7 @@ namespace GTA.Native
         IS_ENTITY_PLAYING_ANIM,
         IS_EXPLOSION_IN_SPHERE,
         IS_INCIDENT_VALID,
-        IS_PED_CURRENT_WEAPON_SILENCED = 0x65F0C5AE05943EC7,
+        IS_PED_CURRENT_WEAPON_SILENCED,
         IS_PED_IN_COVER,
         IS_PLAYER_BEING_ARRESTED,
         IS_PLAYER_FREE_AIMING,

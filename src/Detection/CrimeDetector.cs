@@ -532,7 +532,7 @@ namespace GTAVI_DynamicDispatch.Detection
             }
 
             // Set when a dead human within 12 m of the vehicle has been damaged by this vehicle.
-            bool strikePeddedDead = false;
+            bool pedStruckDead = false;
             Vector3 vehicleHitPosition = veh.Position;
             IReadOnlyList<Ped> peds = cache.NearbyAllPeds;
             for (int i = 0; i < peds.Count; i++)
@@ -548,14 +548,14 @@ namespace GTAVI_DynamicDispatch.Detection
                 }
                 if (Function.Call<bool>(Hash.HAS_ENTITY_BEEN_DAMAGED_BY_ENTITY, ped.Handle, veh.Handle, true))
                 {
-                    strikePeddedDead = true;
+                    pedStruckDead = true;
                     break;
                 }
             }
 
             // Only a fatal strike raises a crime; the 1500 ms debounce keeps one impact from
             // reporting on every call.
-            if (strikePeddedDead)
+            if (pedStruckDead)
             {
                 return TryCreateDebounced(CrimeType.RecklessCollision, 1, _config.RecklessCollisionRadius, true, false, playerPed.Position, nowMs, 1500);
             }

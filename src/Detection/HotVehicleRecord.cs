@@ -55,10 +55,10 @@ namespace GTAVI_DynamicDispatch.Detection
             if (veh == null || !veh.Exists()) return false;
             if (veh.Model.Hash != ModelHash) return false;
 
-            string pNow = (veh.Mods.LicensePlate ?? string.Empty).Trim().ToUpperInvariant();
+            string currentPlate = (veh.Mods.LicensePlate ?? string.Empty).Trim().ToUpperInvariant();
             // An empty recorded plate only matches the very same handle, while a non-empty plate
             // matches any vehicle of that model carrying it.
-            return string.Equals(PlateText, pNow, StringComparison.Ordinal) &&
+            return string.Equals(PlateText, currentPlate, StringComparison.Ordinal) &&
                    (veh.Handle == VehicleHandle || !string.IsNullOrEmpty(PlateText));
         }
 

@@ -460,14 +460,14 @@ namespace GTAVI_DynamicDispatch.UI
 
             using (Bitmap bmp = new Bitmap(256, 256, PixelFormat.Format32bppArgb))
             using (Graphics g = Graphics.FromImage(bmp))
-            using (GraphicsPath path2 = new GraphicsPath())
+            using (GraphicsPath starPath = new GraphicsPath())
             {
                 g.Clear(Color.Transparent);
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 g.CompositingQuality = CompositingQuality.HighQuality;
 
-                path2.AddPolygon(star);
+                starPath.AddPolygon(star);
 
                 // Each style strokes the outline before filling, so the fill covers the inner half
                 // of the stroke and only the outer half shows.
@@ -478,8 +478,8 @@ namespace GTAVI_DynamicDispatch.UI
                     using (Pen dimPen = new Pen(Color.FromArgb(175, 8, 10, 14), 10f))
                     {
                         dimPen.LineJoin = LineJoin.Round;
-                        g.DrawPath(dimPen, path2);
-                        g.FillPath(fillBrush, path2);
+                        g.DrawPath(dimPen, starPath);
+                        g.FillPath(fillBrush, starPath);
                     }
                 }
                 else if (isOutlined)
@@ -493,9 +493,9 @@ namespace GTAVI_DynamicDispatch.UI
                         // The dark 24 px stroke shows 12 px outside the edge; the light 14 px
                         // stroke drawn last covers 7 px of that, leaving a 5 px dark rim beyond
                         // the light line.
-                        g.DrawPath(heavyOutline, path2);
-                        g.FillPath(fillBrush, path2);
-                        g.DrawPath(thinCore, path2);
+                        g.DrawPath(heavyOutline, starPath);
+                        g.FillPath(fillBrush, starPath);
+                        g.DrawPath(thinCore, starPath);
                     }
                 }
                 else
@@ -504,8 +504,8 @@ namespace GTAVI_DynamicDispatch.UI
                     using (Pen blackOutline = new Pen(Color.FromArgb(250, 12, 12, 16), 16f))
                     {
                         blackOutline.LineJoin = LineJoin.Round;
-                        g.DrawPath(blackOutline, path2);
-                        g.FillPath(redFill, path2);
+                        g.DrawPath(blackOutline, starPath);
+                        g.FillPath(redFill, starPath);
                     }
                 }
 

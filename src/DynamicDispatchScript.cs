@@ -35,7 +35,7 @@ namespace GTAVI_DynamicDispatch
         /// Loaded once in the constructor and shared by reference with every component built there;
         /// if loading throws, a default-constructed config is used instead.
         /// </summary>
-        private readonly GTAVI_DynamicDispatch.Config.ModConfig _config;
+        private readonly ModConfig _config;
         private readonly WantedSuppressor _wantedSuppressor;
         private readonly CrimeDetector _crimeDetector;
         private readonly WitnessScanner _witnessScanner;
@@ -58,7 +58,7 @@ namespace GTAVI_DynamicDispatch
         /// non-null and not past _pendingCrimeExpiresMs, each tick may scan for a witness. Expiry
         /// is 4000 ms after detection, or 6000 ms when re-queued after a failed call.
         /// </summary>
-        private GTAVI_DynamicDispatch.Models.CrimeEvent _pendingCrime;
+        private CrimeEvent _pendingCrime;
         private int _pendingCrimeExpiresMs;
         /// <summary>
         /// Throttles witness scans to one per config ScanIntervalMs; set to 0 on a new crime so the
@@ -72,7 +72,7 @@ namespace GTAVI_DynamicDispatch
         /// flags are only ever set true by RecordCrimeTraceMetadata and only cleared by
         /// ResetAllHeatAndIncidents.
         /// </summary>
-        private GTAVI_DynamicDispatch.Models.CrimeEvent _lastSignificantCrime;
+        private CrimeEvent _lastSignificantCrime;
         private int _lastSignificantCrimeMs;
         private bool _lastCrimeWasMasked;
         private bool _lastCrimeHadBodiesOrCasings;
@@ -127,27 +127,27 @@ namespace GTAVI_DynamicDispatch
 
             try
             {
-                this._config = GTAVI_DynamicDispatch.Config.ModConfig.Load(this.Filename);
+                this._config = ModConfig.Load(this.Filename);
             }
             catch (Exception ex)
             {
-                this._config = new GTAVI_DynamicDispatch.Config.ModConfig();
+                this._config = new ModConfig();
                 this.LogError("Config load failed; using defaults", ex);
             }
 
             // Every component receives the same config object; all are built before Tick is
             // attached, so the first tick never sees a null component.
-            this._wantedSuppressor = new GTAVI_DynamicDispatch.Dispatch.WantedSuppressor();
-            this._crimeDetector = new GTAVI_DynamicDispatch.Detection.CrimeDetector(this._config);
-            this._witnessScanner = new GTAVI_DynamicDispatch.Detection.WitnessScanner(this._config);
-            this._witnessCall = new GTAVI_DynamicDispatch.Dispatch.WitnessCallStateMachine(this._config);
-            this._investigation = new GTAVI_DynamicDispatch.Dispatch.InvestigationManager(this._config);
-            this._profileTracker = new GTAVI_DynamicDispatch.Detection.PlayerProfileTracker();
-            this._surveillance = new GTAVI_DynamicDispatch.Detection.SurveillanceManager(this._config);
-            this._heatManager = new GTAVI_DynamicDispatch.Dispatch.HeatManager(this._config);
-            this._hudRenderer = new GTAVI_DynamicDispatch.UI.WitnessHudRenderer(this._config);
-            this._wantedStarsHud = new GTAVI_DynamicDispatch.UI.WantedStarsHud(this._config);
-            this._scanCache = new GTAVI_DynamicDispatch.Core.WorldScanCache();
+            this._wantedSuppressor = new WantedSuppressor();
+            this._crimeDetector = new CrimeDetector(this._config);
+            this._witnessScanner = new WitnessScanner(this._config);
+            this._witnessCall = new WitnessCallStateMachine(this._config);
+            this._investigation = new InvestigationManager(this._config);
+            this._profileTracker = new PlayerProfileTracker();
+            this._surveillance = new SurveillanceManager(this._config);
+            this._heatManager = new HeatManager(this._config);
+            this._hudRenderer = new WitnessHudRenderer(this._config);
+            this._wantedStarsHud = new WantedStarsHud(this._config);
+            this._scanCache = new WorldScanCache();
 
             this.Tick += this.OnTick;
             this.Aborted += this.OnAborted;
@@ -171,7 +171,7 @@ namespace GTAVI_DynamicDispatch
                 // native crashes. Bail until they are clear, and wait for
                 // the player to have been in control for a short settle
                 // period before the first activation.
-                if (GTA.Game.IsLoading)
+                if (Game.IsLoading)
                 {
                     this._gameplayReadyTimer = 0.0f;
                     return;
@@ -185,7 +185,7 @@ namespace GTAVI_DynamicDispatch
 
                 // Frame time is clamped: anything not in (0, 0.25] seconds becomes 0.016, so a 0.5
                 // s hitch after a pause counts as one ordinary frame and no timer jumps ahead.
-                float readyFrameDt = GTA.Game.LastFrameTime;
+                float readyFrameDt = Game.LastFrameTime;
                 if (readyFrameDt <= 0.0f || readyFrameDt > 0.25f)
                 {
                     readyFrameDt = 0.016f;
@@ -196,9 +196,9 @@ namespace GTAVI_DynamicDispatch
                 // instead.
                 if (!this._hasEnteredGameplay)
                 {
-                    GTA.Player readyPlayer = GTA.Game.Player;
-                    GTA.Ped readyPed = readyPlayer != null ? readyPlayer.Character : null;
-                    bool isFadedIn = GTA.UI.Screen.IsFadedIn;
+                    Player readyPlayer = Game.Player;
+                    Ped readyPed = readyPlayer != null ? readyPlayer.Character : null;
+                    bool isFadedIn = Screen.IsFadedIn;
 
                     if (!isFadedIn || readyPlayer == null || !readyPlayer.IsPlaying
                         || readyPed == null || !readyPed.Exists()
@@ -226,7 +226,7 @@ namespace GTAVI_DynamicDispatch
 
                 // Re-read every tick because the player's ped can change; a missing ped skips the
                 // tick without resetting anything.
-                GTA.Ped playerPed = GTA.Game.Player.Character;
+                Ped playerPed = Game.Player.Character;
                 if (playerPed == null || !playerPed.Exists())
                 {
                     return;
@@ -234,13 +234,13 @@ namespace GTAVI_DynamicDispatch
 
                 // Death or arrest: drop all heat and incidents.
                 if (playerPed.IsDead
-                    || !GTA.Game.Player.IsPlaying
-                    || Function.Call<bool>(Hash.IS_PLAYER_BEING_ARRESTED, GTA.Game.Player.Handle, true))
+                    || !Game.Player.IsPlaying
+                    || Function.Call<bool>(Hash.IS_PLAYER_BEING_ARRESTED, Game.Player.Handle, true))
                 {
                     // The previous position is zeroed so the teleport check in a later pursuit has
                     // no stale baseline; the suppressor is still updated with suppression on and
                     // no callbacks so it can observe the cleared state.
-                    this._prevPlayerPos = GTA.Math.Vector3.Zero;
+                    this._prevPlayerPos = Vector3.Zero;
                     this.RestorePlayerNoiseMultiplier();
                     this.ResetAllHeatAndIncidents();
                     this._wantedSuppressor.Update(readyFrameDt, true, this._config.TrainerCompatibility, playerPed, null, null);
@@ -251,7 +251,7 @@ namespace GTAVI_DynamicDispatch
                 // profile, and drops only the live incidents.
                 if (this.ShouldPauseForMissionOrCutscene())
                 {
-                    this._prevPlayerPos = GTA.Math.Vector3.Zero;
+                    this._prevPlayerPos = Vector3.Zero;
                     this.RestorePlayerNoiseMultiplier();
                     this.ResetActiveIncidentsOnly();
                     this._heatManager.PauseForMission();
@@ -263,7 +263,7 @@ namespace GTAVI_DynamicDispatch
                 // has been set to zero, kill all dynamic behavior immediately.
                 if (this._config.TrainerCompatibility && Function.Call<int>(Hash.GET_MAX_WANTED_LEVEL) <= 0)
                 {
-                    this._prevPlayerPos = GTA.Math.Vector3.Zero;
+                    this._prevPlayerPos = Vector3.Zero;
                     this.RestorePlayerNoiseMultiplier();
                     this.ResetAllHeatAndIncidents();
                     // Trainer compatibility is passed as true directly here, since this branch is
@@ -281,17 +281,17 @@ namespace GTAVI_DynamicDispatch
 
                 // Block character switching once any wanted level, heat or
                 // investigation is active. Called every frame.
-                if (GTA.Game.Player.WantedLevel > 0 || this._heatManager.State.IsActive || this._investigation.IsActive)
+                if (Game.Player.WantedLevel > 0 || this._heatManager.State.IsActive || this._investigation.IsActive)
                 {
                     DisableCharacterSwitchingThisFrame();
                     // Uses the cache refreshed just above; runs in the same frames as the switch
                     // block.
-                    GTAVI_DynamicDispatch.Core.RelativeProtection.SuppressFleeForNearbyRelatives(this._scanCache.NearbyRelatives);
+                    RelativeProtection.SuppressFleeForNearbyRelatives(this._scanCache.NearbyRelatives);
                 }
 
                 // Captured once so both suppressor callbacks and all timing checks in this tick
                 // use the same clock value.
-                int nowMs = GTA.Game.GameTime;
+                int nowMs = Game.GameTime;
 
                 // Track combat activity for forced clearance logic
                 if (playerPed.IsShooting || playerPed.IsJacking || playerPed.IsInMeleeCombat)
@@ -347,7 +347,7 @@ namespace GTAVI_DynamicDispatch
                 {
                     // Heat stars follow the lowered wanted level instead of keeping the higher
                     // pursuit value.
-                    this._heatManager.SetHeatStarsFromTrainer(GTA.Game.Player.WantedLevel);
+                    this._heatManager.SetHeatStarsFromTrainer(Game.Player.WantedLevel);
                 }
                 else if (transition == PursuitTransition.EscalatedUnexpected
                          || transition == PursuitTransition.EscalatedByTrainer)
@@ -365,7 +365,7 @@ namespace GTAVI_DynamicDispatch
                     // after seeding so the next escape starts fresh.
                     int heatStars = Math.Max(1, this._wantedSuppressor.PeakPursuitStars);
                     Vector3 heatPos = this._lastSignificantCrime != null && nowMs - this._lastSignificantCrimeMs < 180000 ? this._lastSignificantCrime.Position : this._wantedSuppressor.LastPursuitPosition;
-                    if (heatPos == GTA.Math.Vector3.Zero)
+                    if (heatPos == Vector3.Zero)
                     {
                         heatPos = playerPed.Position;
                     }
@@ -420,7 +420,7 @@ namespace GTAVI_DynamicDispatch
                     else
                     {
                         this.ActivateHeatAndFlushDamage(
-                            Math.Max(crime.SeverityStars, GTA.Game.Player.WantedLevel),
+                            Math.Max(crime.SeverityStars, Game.Player.WantedLevel),
                             crime.Position,
                             this._heatManager.State.IdStatus == IdentificationStatus.Confirmed,
                             PlayerProfileTracker.IsPlayerMasked(playerPed),
@@ -491,7 +491,7 @@ namespace GTAVI_DynamicDispatch
                     // A jump of more than 120 units (14400 squared) since the last pursuit frame
                     // counts as a teleport; a zero previous position, set after resets, turns the
                     // check off for one frame.
-                    bool playerTeleported = this._prevPlayerPos != GTA.Math.Vector3.Zero && playerPed.Position.DistanceToSquared(this._prevPlayerPos) > 14400.0f;
+                    bool playerTeleported = this._prevPlayerPos != Vector3.Zero && playerPed.Position.DistanceToSquared(this._prevPlayerPos) > 14400.0f;
 
                     if (playerTeleported)
                     {
@@ -524,8 +524,8 @@ namespace GTAVI_DynamicDispatch
                             this._profileTracker.RecordKnownAppearance(playerPed, true);
                         }
                     }
-                    else if (GTA.Game.Player.WantedLevel < 5
-                             && this._lastConfirmedSightingPos != GTA.Math.Vector3.Zero
+                    else if (Game.Player.WantedLevel < 5
+                             && this._lastConfirmedSightingPos != Vector3.Zero
                              && (nowMs - this._lastCopSightingMs >= 2500 || playerTeleported))
                     {
                         if (playerPed.Position.DistanceToSquared(this._lastConfirmedSightingPos) > 48400.0f)
@@ -601,7 +601,7 @@ namespace GTAVI_DynamicDispatch
                         return;
                     }
 
-                    GTA.Ped witnessPed = this._witnessScanner.FindClosestCivilianWitness(playerPed, this._pendingCrime, this._scanCache);
+                    Ped witnessPed = this._witnessScanner.FindClosestCivilianWitness(playerPed, this._pendingCrime, this._scanCache);
                     if (witnessPed != null)
                     {
                         // The crime is handed to the call and cleared here, so the same crime
@@ -729,7 +729,7 @@ namespace GTAVI_DynamicDispatch
             catch (Exception ex)
             {
                 // HUD failure must never affect simulation. Log infrequently.
-                int now = GTA.Game.GameTime;
+                int now = Game.GameTime;
                 if (now - this._lastHudErrorLogMs >= 30000)
                 {
                     this._lastHudErrorLogMs = now;
@@ -743,7 +743,7 @@ namespace GTAVI_DynamicDispatch
         /// police see it, an upgrade of the active witness call, or a new pending crime for the
         /// witness scan.
         /// </summary>
-        private void HandleDetectedCrime(CrimeEvent crime, GTA.Ped playerPed)
+        private void HandleDetectedCrime(CrimeEvent crime, Ped playerPed)
         {
             bool directPoliceVisible = this._witnessScanner.FindDirectPoliceWitness(
                 playerPed,
@@ -773,7 +773,7 @@ namespace GTAVI_DynamicDispatch
             // A new crime replaces any older pending one. Since the scan time is zeroed, the
             // pending-crime scan later in the same tick can already look for a witness.
             this._pendingCrime = crime;
-            this._pendingCrimeExpiresMs = GTA.Game.GameTime + 4000;
+            this._pendingCrimeExpiresMs = Game.GameTime + 4000;
             this._nextWitnessScanMs = 0;
         }
 
@@ -782,7 +782,7 @@ namespace GTAVI_DynamicDispatch
         /// does nothing. During a pursuit both kinds only move the wanted centre to the alert
         /// position.
         /// </summary>
-        private void HandleSurveillanceAlert(SurveillanceAlert alert, GTA.Ped playerPed, bool inPursuit)
+        private void HandleSurveillanceAlert(SurveillanceAlert alert, Ped playerPed, bool inPursuit)
         {
             if (alert.IsAlprHit)
             {
@@ -843,11 +843,11 @@ namespace GTAVI_DynamicDispatch
         /// 1 star, sighting set to now and here, and either the unmasked appearance recorded or the
         /// current vehicle flagged.
         /// </summary>
-        private void EnsureHeatSeededForPursuit(GTA.Ped playerPed)
+        private void EnsureHeatSeededForPursuit(Ped playerPed)
         {
-            int stars = Math.Max(1, GTA.Game.Player.WantedLevel);
+            int stars = Math.Max(1, Game.Player.WantedLevel);
             this._lastConfirmedSightingPos = playerPed.Position;
-            this._lastCopSightingMs = GTA.Game.GameTime;
+            this._lastCopSightingMs = Game.GameTime;
 
             bool maskedPursuit = PlayerProfileTracker.IsPlayerMasked(playerPed);
             if (!maskedPursuit)
@@ -947,7 +947,7 @@ namespace GTAVI_DynamicDispatch
         /// only switch on, so one gunfight keeps them true until a full reset even after quieter
         /// crimes follow.
         /// </summary>
-        private void RecordCrimeTraceMetadata(CrimeEvent crime, GTA.Ped playerPed, int nowMs)
+        private void RecordCrimeTraceMetadata(CrimeEvent crime, Ped playerPed, int nowMs)
         {
             this._lastSignificantCrime = crime;
             this._lastSignificantCrimeMs = nowMs;
@@ -971,11 +971,11 @@ namespace GTAVI_DynamicDispatch
         /// exists, records the centre as a fresh sighting, then confirms identity or flags the
         /// current vehicle before authorizing the pursuit at the given stars.
         /// </summary>
-        private void EscalateToPursuit(int stars, Vector3 wantedCenter, bool confirmId, GTA.Ped playerPed)
+        private void EscalateToPursuit(int stars, Vector3 wantedCenter, bool confirmId, Ped playerPed)
         {
             this.ClearWitnessAndInvestigationOnly();
             this._lastConfirmedSightingPos = wantedCenter;
-            this._lastCopSightingMs = GTA.Game.GameTime;
+            this._lastCopSightingMs = Game.GameTime;
             if (confirmId)
             {
                 this._heatManager.ConfirmIdentification(this._profileTracker, playerPed);
@@ -1029,7 +1029,7 @@ namespace GTAVI_DynamicDispatch
             this._lastSignificantCrime = null;
             this._lastCrimeHadBodiesOrCasings = false;
             this._lastCrimeHadVehicle = false;
-            this._lastConfirmedSightingPos = GTA.Math.Vector3.Zero;
+            this._lastConfirmedSightingPos = Vector3.Zero;
             this._lastCopSightingMs = 0;
             this._pendingDamageHeatBuffer = 0.0f;
             this._lastCrimeActivityMs = 0;
@@ -1043,11 +1043,11 @@ namespace GTAVI_DynamicDispatch
         private static void DisableCharacterSwitchingThisFrame()
         {
             // Block the character wheel and the direct character-select inputs.
-            GTA.Game.DisableControlThisFrame(GTA.Control.CharacterWheel);
-            GTA.Game.DisableControlThisFrame(GTA.Control.SelectCharacterMichael);
-            GTA.Game.DisableControlThisFrame(GTA.Control.SelectCharacterFranklin);
-            GTA.Game.DisableControlThisFrame(GTA.Control.SelectCharacterTrevor);
-            GTA.Game.DisableControlThisFrame(GTA.Control.SelectCharacterMultiplayer);
+            Game.DisableControlThisFrame(Control.CharacterWheel);
+            Game.DisableControlThisFrame(Control.SelectCharacterMichael);
+            Game.DisableControlThisFrame(Control.SelectCharacterFranklin);
+            Game.DisableControlThisFrame(Control.SelectCharacterTrevor);
+            Game.DisableControlThisFrame(Control.SelectCharacterMultiplayer);
         }
 
         /// <summary>
@@ -1057,7 +1057,7 @@ namespace GTAVI_DynamicDispatch
         /// </summary>
         private bool ShouldPauseForMissionOrCutscene()
         {
-            if (GTA.Game.IsCutsceneActive
+            if (Game.IsCutsceneActive
                 || Function.Call<bool>(Hash.IS_PLAYER_SWITCH_IN_PROGRESS))
             {
                 return true;
@@ -1065,7 +1065,7 @@ namespace GTAVI_DynamicDispatch
 
             if (this._config.PauseDuringMissions)
             {
-                bool mission = GTA.Game.IsMissionActive
+                bool mission = Game.IsMissionActive
                     || Function.Call<bool>(Hash.GET_MISSION_FLAG);
                 if (mission)
                 {
@@ -1081,14 +1081,14 @@ namespace GTAVI_DynamicDispatch
         /// multipliers are held at zero and the flag is set, and on the first tick it is not they
         /// are restored.
         /// </summary>
-        private void UpdateSuppressedNoiseMultiplier(GTA.Ped playerPed)
+        private void UpdateSuppressedNoiseMultiplier(Ped playerPed)
         {
             bool weaponSilenced = Function.Call<bool>(Hash.IS_PED_CURRENT_WEAPON_SILENCED, playerPed.Handle);
 
             if (weaponSilenced)
             {
-                Function.Call(Hash.SET_PLAYER_NOISE_MULTIPLIER, GTA.Game.Player.Handle, 0.0f);
-                Function.Call(Hash.SET_PLAYER_SNEAKING_NOISE_MULTIPLIER, GTA.Game.Player.Handle, 0.0f);
+                Function.Call(Hash.SET_PLAYER_NOISE_MULTIPLIER, Game.Player.Handle, 0.0f);
+                Function.Call(Hash.SET_PLAYER_SNEAKING_NOISE_MULTIPLIER, Game.Player.Handle, 0.0f);
                 this._noiseDampened = true;
                 return;
             }
@@ -1110,8 +1110,8 @@ namespace GTAVI_DynamicDispatch
                 return;
             }
 
-            Function.Call(Hash.SET_PLAYER_NOISE_MULTIPLIER, GTA.Game.Player.Handle, 1.0f);
-            Function.Call(Hash.SET_PLAYER_SNEAKING_NOISE_MULTIPLIER, GTA.Game.Player.Handle, 1.0f);
+            Function.Call(Hash.SET_PLAYER_NOISE_MULTIPLIER, Game.Player.Handle, 1.0f);
+            Function.Call(Hash.SET_PLAYER_SNEAKING_NOISE_MULTIPLIER, Game.Player.Handle, 1.0f);
             this._noiseDampened = false;
         }
 
@@ -1126,7 +1126,7 @@ namespace GTAVI_DynamicDispatch
                 // Reset our dispatch/heat state on a hard disable and hand
                 // the wanted system back to the game when it is safe to do so.
                 this.ResetAllHeatAndIncidents();
-                if (!GTA.Game.IsLoading)
+                if (!Game.IsLoading)
                 {
                     this.RestorePlayerNoiseMultiplier();
                     this._wantedSuppressor.RestoreVanilla();
@@ -1157,7 +1157,7 @@ namespace GTAVI_DynamicDispatch
                 this._witnessScanner.ClearHistory();
                 this._scanCache.Clear();
 
-                if (!GTA.Game.IsLoading)
+                if (!Game.IsLoading)
                 {
                     this.RestorePlayerNoiseMultiplier();
 
@@ -1179,10 +1179,10 @@ namespace GTAVI_DynamicDispatch
         {
             if (!string.IsNullOrWhiteSpace(scriptFilename))
             {
-                return System.IO.Path.ChangeExtension(scriptFilename, ".log");
+                return Path.ChangeExtension(scriptFilename, ".log");
             }
 
-            return System.IO.Path.Combine("scripts", "GTAVI_DynamicDispatch.log");
+            return Path.Combine("scripts", "GTAVI_DynamicDispatch.log");
         }
 
         /// <summary>

@@ -255,7 +255,7 @@ namespace GTAVI_DynamicDispatch.Detection
             {
                 // Cruisers are tried before traffic cameras. A found cop starts a 1.0 s, 2-star
                 // scan and returns at once, so only one source is chosen per poll.
-                GTA.Ped alprCop = FindAlprPoliceUnit(playerPed, nowMs, cache);
+                Ped alprCop = FindAlprPoliceUnit(playerPed, nowMs, cache);
                 if (alprCop != null)
                 {
                     StartScan(null, alprCop, alprCop.Handle, alprCop.Position, true, 1.0f, 2);
@@ -525,7 +525,7 @@ namespace GTAVI_DynamicDispatch.Detection
                 return null;
             }
 
-            IReadOnlyList<GTA.Ped> nearby = cache.NearbyCops;
+            IReadOnlyList<Ped> nearby = cache.NearbyCops;
             if (nearby.Count == 0)
             {
                 return null;

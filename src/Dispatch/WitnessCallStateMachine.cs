@@ -37,7 +37,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
         private const string FallbackAnimName = "base";
 
         private readonly GTAVI_DynamicDispatch.Config.ModConfig _config;
-        private GTA.Prop _phoneProp;
+        private Prop _phoneProp;
         /// <summary>
         /// Time spent in Reacting and the limit after which dialing begins even without cover.
         /// </summary>

@@ -624,11 +624,11 @@ namespace GTAVI_DynamicDispatch
                         {
                             // The identification chance depends only on whether this witness saw
                             // the player unmasked.
-                            float idChancePct = witnessResult.WitnessSawUnmaskedPlayer
+                            float witnessIdChance = witnessResult.WitnessSawUnmaskedPlayer
                                 ? this._config.UnmaskedWitnessIdChance
                                 : this._config.MaskedWitnessIdChance;
                             bool idConfirmed = this._heatManager.TryRollIdentification(
-                                idChancePct,
+                                witnessIdChance,
                                 this._profileTracker,
                                 playerPed);
                             // A completed call always counts as exactly one witness for heat.

@@ -78,7 +78,7 @@ namespace GTAVI_DynamicDispatch.UI
             int tintR;
             int tintG;
             int tintB;
-            string bobHandLabel;
+            string witnessLabel;
 
             // Tint and label go by priority: intimidation above 0.05 wins over near completion,
             // which wins over Reacting, and normal dialing comes last.
@@ -87,21 +87,21 @@ namespace GTAVI_DynamicDispatch.UI
                 tintR = 65;
                 tintG = 195;
                 tintB = 255;
-                bobHandLabel = "STOPPING";
+                witnessLabel = "STOPPING";
             }
             else if (nearCompletionVisual)
             {
                 tintR = 240;
                 tintG = 60;
                 tintB = 60;
-                bobHandLabel = "! 911 !";
+                witnessLabel = "! 911 !";
             }
             else if (reactingPausedVisual)
             {
                 tintR = 250;
                 tintG = 210;
                 tintB = 60;
-                bobHandLabel = "!";
+                witnessLabel = "!";
             }
             else
             {
@@ -126,19 +126,19 @@ namespace GTAVI_DynamicDispatch.UI
                 {
                     case 2:
                         {
-                            bobHandLabel = "911..";
+                            witnessLabel = "911..";
 
                             break;
                         }
                     case 1:
                         {
-                            bobHandLabel = "911.";
+                            witnessLabel = "911.";
 
                             break;
                         }
                     default:
                         {
-                            bobHandLabel = "911...";
+                            witnessLabel = "911...";
 
                             break;
                         }
@@ -160,7 +160,7 @@ namespace GTAVI_DynamicDispatch.UI
                 Function.Call(Hash.SET_TEXT_OUTLINE);
                 Function.Call(Hash.SET_TEXT_DROPSHADOW, 1, 0, 0, 0, 200);
                 Function.Call(Hash.BEGIN_TEXT_COMMAND_DISPLAY_TEXT, "STRING");
-                Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, bobHandLabel);
+                Function.Call(Hash.ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME, witnessLabel);
                 // The label sits 0.015 (scaled) above the anchor and the bar 0.014 below it, so
                 // the two do not overlap.
                 Function.Call(Hash.END_TEXT_COMMAND_DISPLAY_TEXT, 0f, -0.015f * distanceScale);

@@ -36,7 +36,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
         private const string FallbackAnimDict = "amb@world_human_stand_mobile@male@text@base";
         private const string FallbackAnimName = "base";
 
-        private readonly GTAVI_DynamicDispatch.Config.ModConfig _config;
+        private readonly ModConfig _config;
         private Prop _phoneProp;
         /// <summary>
         /// Time spent in Reacting and the limit after which dialing begins even without cover.
@@ -138,7 +138,7 @@ namespace GTAVI_DynamicDispatch.Dispatch
         /// </summary>
         private float _runningMoveRate = 0.85f;
 
-        public WitnessCallStateMachine(GTAVI_DynamicDispatch.Config.ModConfig config)
+        public WitnessCallStateMachine(ModConfig config)
         {
             _config = config;
         }
